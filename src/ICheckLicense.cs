@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace blabels
+{
+    public interface ICheckLicense
+    {
+        Task check();
+    }
+}
