@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -56,8 +57,24 @@ namespace blabels.Tests
         public async Task Sqlite_download_holds_the_rows_numbered_from_one()
         {
             var response = await _factory.CreateClient().GetAsync("/labels/sqlite/");
-            response.EnsureSuccessStatusCode();
+
             Assert.Equal("labels.db", response.Content.Headers.ContentDisposition.FileName);
+            Assert.Equal(new[] { "1 Cheese 0.250", "2 Milk ", "3 Baker's bread 0.500" }, await DownloadedRows(response));
+        }
+
+        [Fact]
+        public async Task Concurrent_sqlite_downloads_each_hold_all_rows()
+        {
+            var client = _factory.CreateClient();
+            var responses = await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => client.GetAsync("/labels/sqlite/")));
+
+            foreach (var response in responses)
+                Assert.Equal(3, (await DownloadedRows(response)).Count);
+        }
+
+        private static async Task<List<string>> DownloadedRows(HttpResponseMessage response)
+        {
+            response.EnsureSuccessStatusCode();
             var path = Path.GetTempFileName();
             File.WriteAllBytes(path, await response.Content.ReadAsByteArrayAsync());
 
@@ -72,8 +89,7 @@ namespace blabels.Tests
                         rows.Add(reader.GetInt32(0) + " " + reader.GetString(1) + " " + reader.GetString(2));
             }
             File.Delete(path);
-
-            Assert.Equal(new[] { "1 Cheese 0.250", "2 Milk ", "3 Baker's bread 0.500" }, rows);
+            return rows;
         }
 
         [Fact]

@@ -39,6 +39,16 @@ namespace blabels.Tests
         }
 
         [Fact]
+        public async Task Update_keeps_tokens_after_a_post_without_one()
+        {
+            var body = new StringContent("{}", Encoding.UTF8, "application/json");
+            (await _factory.CreateClient().PostAsync("/update/", body)).EnsureSuccessStatusCode();
+            var token = Guid.NewGuid().ToString();
+
+            Assert.Equal(token, await PostToken("/update/", token));
+        }
+
+        [Fact]
         public async Task UpdateMock_answers_the_token()
         {
             Assert.Equal("mock", await PostToken("/updatemock/", "mock"));

@@ -30,6 +30,8 @@ namespace blabels.Controllers
     {
         private IConfiguration _configuration;
         private readonly ILogger<LabelsController> _logger;
+        // labels.db is one file for all requests, so one export at a time writes and reads it.
+        private static readonly System.Threading.Lock sqliteLock = new System.Threading.Lock();
         public LabelsController(ILogger<LabelsController> logger, IConfiguration Configuration)
         {
             _logger = logger;
@@ -296,6 +298,7 @@ namespace blabels.Controllers
             // All rows are collected in memory before anything is written, so the source
             // connection can close before the SQLite work starts.
             var labelsList = new List<Label>();
+            using var sqliteScope = sqliteLock.EnterScope();
             using (connection)
             {
                 // The path is relative, so it resolves against the process working directory, not

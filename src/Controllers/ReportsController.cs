@@ -58,26 +58,32 @@ namespace blabels.Controllers
           Produces("application/json"),
           HttpGet("{report}"),
         ]
-        public List<ReportChild> Get(string report)
+        public ActionResult<List<ReportChild>> Get(string report)
         {
             _logger.LogInformation("Report");
             List<Report> reports = _configuration.GetSection("ReportSettings").GetSection("Reports")
    .Get<List<Report>>();
-            Report rep = reports.First(m => m.name == report);
+            Report rep = reports.FirstOrDefault(m => m.name == report);
+            if (rep == null) {
+                return NotFound();
+            }
             return rep.childs;
         }
         [
           Produces("application/json"),
           HttpGet("{report}/{child}"),
         ]
-        public IEnumerable<Dictionary<string, object>> Get(string report, string child,string startDate,string endDate,string where)
+        public ActionResult<IEnumerable<Dictionary<string, object>>> Get(string report, string child,string startDate,string endDate,string where)
         {
             _logger.LogInformation("ReportDetail");
             List<Report> reports = _configuration.GetSection("ReportSettings").GetSection("Reports")
    .Get<List<Report>>();
             String connectionString = _configuration["ConnectionStrings:ReportConnection"];   
-            Report rep = reports.First(m => m.name == report);
-            ReportChild rc = rep.childs.First(m => m.name == child);
+            Report rep = reports.FirstOrDefault(m => m.name == report);
+            ReportChild rc = rep?.childs?.FirstOrDefault(m => m.name == child);
+            if (rc == null) {
+                return NotFound();
+            }
             String sql = rc.sql;
             sql=sql.Replace("*startdate*",escapevalue(startDate.ToString())).Replace("*enddate*",escapevalue(endDate.ToString()));
             if (rc.connection != null) { 
@@ -177,7 +183,7 @@ namespace blabels.Controllers
                 }
             return result;
         }
-        IEnumerable<Dictionary<string, object>> DB_TO_JSON(dynamic connection, dynamic command, dynamic kolos)
+        List<Dictionary<string, object>> DB_TO_JSON(dynamic connection, dynamic command, dynamic kolos)
         {
             using (connection)
             {

@@ -14,6 +14,7 @@ namespace blabels.Controllers
     public class UpdateController : ControllerBase
     {
         static public System.Collections.Generic.List<UpdatePost> clitokens=new System.Collections.Generic.List<UpdatePost>();
+        static readonly System.Threading.Lock clilock=new System.Threading.Lock();
         string clidat=AppContext.BaseDirectory+"cli.dat";
         private IConfiguration _configuration;
         private readonly ILogger<UpdateController> _logger;
@@ -22,6 +23,7 @@ namespace blabels.Controllers
         {
             _logger = logger;
             _configuration = Configuration;
+            using var cliscope=clilock.EnterScope();
             if(System.IO.File.Exists(clidat))
 	    {
 		string jsondcli=System.IO.File.ReadAllText(clidat);
@@ -39,12 +41,13 @@ namespace blabels.Controllers
 	   try
 	   {
 	   _logger.LogInformation("Update");
+	   using var cliscope=clilock.EnterScope();
 	   var json ="{\"status\":\"OK\"}";
 	   bool exist=false;
 	   var deletecli=new UpdatePost();
 	   foreach(UpdatePost updatePost in clitokens)
 	   {
-	     if(updatePost.token.Equals(clitoken.token))
+	     if(updatePost.token==clitoken.token)
 		exist=true;
 	   }
 	   if(exist)
