@@ -51,8 +51,8 @@ namespace blabels.Controllers
 		string json= Convert.ToString(data);
 		
 		await System.IO.File.WriteAllTextAsync(AppDomain.CurrentDomain.BaseDirectory + "appsettings.json",json);
-		var errresult=JObject.Parse(@"{""result"":""success""}");
-		return Ok(errresult);
+		var result=JObject.Parse(@"{""result"":""success""}");
+		return Ok(result);
 		}
 	    catch(Exception ex)
 		{

@@ -23,8 +23,8 @@ namespace blabels.Controllers
         {
 	    _logger.LogInformation("WeightTypesController");
 	   //список типов взвешиваний из appsettings.json
-	    List<string> cenSplit=_configuration.GetSection("WeightTypes").Get<List<string>>();
-	    return cenSplit;
+	    List<string> weightTypes=_configuration.GetSection("WeightTypes").Get<List<string>>();
+	    return weightTypes;
         }
     }
 }
