@@ -183,19 +183,19 @@ namespace blabels.Controllers
                 }
             return result;
         }
-        List<Dictionary<string, object>> DB_TO_JSON(dynamic connection, dynamic command, dynamic kolos)
+        List<Dictionary<string, object>> DB_TO_JSON(dynamic connection, dynamic command, dynamic dataReader)
         {
             using (connection)
             {
                 Boolean convallfields = System.Convert.ToBoolean(System.Convert.ToString(_configuration["ConvertAllFieldsToString"]));
                 var rows = new List<Dictionary<string, object>>();               
                 var cols = new List<string>();
-                using (kolos = command.ExecuteReader())
+                using (dataReader = command.ExecuteReader())
                 {
-                    for (int i = 0; i < kolos.FieldCount; i++)
-                        cols.Add(kolos.GetName(i));
-                    while (kolos.Read()) 
-                       rows.Add(SerializeRow(cols, kolos,convallfields));
+                    for (int i = 0; i < dataReader.FieldCount; i++)
+                        cols.Add(dataReader.GetName(i));
+                    while (dataReader.Read()) 
+                       rows.Add(SerializeRow(cols, dataReader,convallfields));
 
 
                 }
