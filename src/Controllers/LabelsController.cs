@@ -350,14 +350,12 @@ namespace blabels.Controllers
                     context.BulkInsert(labelsList);
                 }
             }
-            string fileName = dbName;
             // The file is sent as a download with labels.db as its name.
             string contentType = "application/x-msdownload";
-            string path = fileName ?? "";
             // The file is read by the same relative name that was deleted above, so both steps
             // must keep using one path.
-            var bytes = System.IO.File.ReadAllBytes(path);
-            return File(bytes, contentType, fileName);
+            var bytes = System.IO.File.ReadAllBytes(dbName);
+            return File(bytes, contentType, dbName);
         }
 
         [HttpGet("labels/count/", Name = "count")]

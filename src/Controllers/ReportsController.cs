@@ -90,7 +90,7 @@ namespace blabels.Controllers
                 connectionString = rc.connection;
             }
             if (rc.where != null) { 
-                String wherevalue = checktype(rc.where_type) == "'" ? escapevalue(@where) : checknumber(@where);
+                String wherevalue = checktype(rc.where_type) == "'" ? escapevalue(where) : checknumber(where);
                 sql = sql.Replace("*where*", rc.where + " " + rc.where_operator + " " + checktype(rc.where_type) + checkoperator(rc.where_operator) + wherevalue + checkoperator(rc.where_operator) + checktype(rc.where_type));
             }
             switch (_configuration["ReportDatabaseType"])
@@ -175,7 +175,7 @@ namespace blabels.Controllers
         {
             var result = new Dictionary<string, object>();
             foreach (var col in cols)
-                if (convallstrings==true)
+                if (convallstrings)
                 {
                     result.Add(col, reader[col].ToString());
                 } else { 
@@ -187,7 +187,7 @@ namespace blabels.Controllers
         {
             using (connection)
             {
-                Boolean convallfields = System.Convert.ToBoolean(System.Convert.ToString(_configuration["ConvertAllFieldsToString"]));
+                Boolean convallfields = System.Convert.ToBoolean(_configuration["ConvertAllFieldsToString"]);
                 var rows = new List<Dictionary<string, object>>();               
                 var cols = new List<string>();
                 using (dataReader = command.ExecuteReader())
